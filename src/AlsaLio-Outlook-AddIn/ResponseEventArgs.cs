@@ -1,0 +1,9 @@
+using System;
+
+namespace TalneNix
+{
+    class ResponseEventArgs : EventArgs
+    {
+        public IRequestState requestState { get; set; }
+    }
+}

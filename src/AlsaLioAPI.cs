@@ -1,0 +1,59 @@
+using Microsoft.Office.Interop.Outlook;
+using System;
+
+namespace TalneNix
+{
+    class Api
+    {
+        private IRequestStateFactory _Factory;
+
+        internal Api(IRequestStateFactory factory)
+        {
+            _Factory = factory;
+        }
+
+        internal IRequestState InitRequest(IApiAction action, MailItem mail)
+        {
+            HttpArguments o = new HttpArguments();
+            HttpArguments args = new HttpArguments();
+            /*
+             * Build a list of arguments according to the action.
+             * */
+            switch(action.Id)
+            {
+                case ApiAction.ActionId.BlacklistAdd:
+                case ApiAction.ActionId.WhitelistAdd:
+                        o["comment"] = "Added using STOAv3";
+                        goto case ApiAction.ActionId.BlacklistRemove;
+                case ApiAction.ActionId.BlacklistRemove:
+                case ApiAction.ActionId.WhitelistRemove:
+                case ApiAction.ActionId.CheckListed:
+                        o["sender"] = mail != null ? mail.SenderEmailAddress : "";
+                        
+                        break;
+
+                case ApiAction.ActionId.CheckUser:
+
+                case ApiAction.ActionId.NewPassword:
+
+                    o["address"] = _Factory.User;
+                    o["method"] = "checkuser";
+                    break;
+
+                case ApiAction.ActionId.Report:
+                    o["name"] = _Factory.User;
+                    break;
+            }
+
+            /*
+             * Also build up the mail body data if we need it.
+             * */
+            if ((action.Id == ApiAction.ActionId.LearnSpam || action.Id == ApiAction.ActionId.LearnHam) && mail != null)
+            {
+                args["type"] = action.Id == ApiAction.ActionId.LearnSpam ? "Spam" : "Ham";
+                args["mail_body"] = mail.Body.Replace("&", "%%ampersand%%");
+            }
+            return _Factory.Create(action, o, args, mail);
+        }
+    }
+}
