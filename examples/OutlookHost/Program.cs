@@ -13,6 +13,9 @@ namespace OutlookHost
     {
         static void Main(string[] args)
         {
+            // The add-in's message boxes must not leave a Windows Forms synchronization context on
+            // threads that pump no messages: Mono's HttpWebRequest would post its work there and hang.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             Application application = new Application();
             NameSpace mapi = application.GetNamespace("MAPI");
             Folder inbox = mapi.GetDefaultFolder(OlDefaultFolders.olFolderInbox);
