@@ -78,9 +78,9 @@ namespace AlsaLio.Tests
         /// <summary>
         /// The add-in's own parts as its start joins them, reporting to the recorder.
         /// </summary>
-        internal Stoa StartAddIn(Recorder recorder, Api api = null)
+        internal Stoa StartAddIn(Recorder recorder)
         {
-            return new Stoa(recorder, api ?? new Api(new RequestStateFactory()), new ApiActionFactory(), new RequestManager(null, recorder));
+            return new Stoa(recorder, new Api(new RequestStateFactory()), new ApiActionFactory(), new RequestManager(null, recorder));
         }
 
         protected void WaitFor(Func<bool> condition)
