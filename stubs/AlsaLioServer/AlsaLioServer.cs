@@ -21,7 +21,7 @@ namespace Stubs
         private TcpListener _Listener;
 
         public Dictionary<string, string> Passwords;
-        public Dictionary<string, HashSet<string>> Lists = new Dictionary<string, HashSet<string>>();
+        private Dictionary<string, HashSet<string>> _Lists = new Dictionary<string, HashSet<string>>();
         public Dictionary<string, List<string>> Learned = new Dictionary<string, List<string>>
         {
             { "Spam", new List<string>() },
@@ -65,11 +65,11 @@ namespace Stubs
         public HashSet<string> List(string name, string user)
         {
             string key = name + " " + user;
-            if (!Lists.ContainsKey(key))
+            if (!_Lists.ContainsKey(key))
             {
-                Lists[key] = new HashSet<string>();
+                _Lists[key] = new HashSet<string>();
             }
-            return Lists[key];
+            return _Lists[key];
         }
 
         private void _Serve()
