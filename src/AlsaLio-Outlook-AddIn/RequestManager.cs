@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Text;
 
 namespace TalneNix
@@ -15,7 +16,7 @@ namespace TalneNix
         {
             _ResponseHandler = responseHandler;
             _Reporting = reporting;
-            ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => true;
+            ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
         }
 
         public EventHandler ResponseHandle
@@ -129,8 +130,9 @@ namespace TalneNix
         {
             if (timedOut)
             {
+                // Aborting ends the pending call with an error, which its callback handles.
                 IRequestState requestState = state as IRequestState;
-                _HandleCommunicationError(requestState, "timeout");
+                requestState.Request.Abort();
             }
         }
 

@@ -48,6 +48,18 @@ namespace TalneNix
         public void Reset()
         {
             _Request.Abort();
+            // An aborted request can't be sent again: the retry goes out on a new one like it.
+            IHttpWebRequest aborted = _Request;
+            _Request = new HttpWebRequestWrap((HttpWebRequest)WebRequest.Create(aborted.RequestUri));
+            _Request.KeepAlive = aborted.KeepAlive;
+            _Request.Pipelined = aborted.Pipelined;
+            _Request.ProtocolVersion = aborted.ProtocolVersion;
+            _Request.Method = aborted.Method;
+            _Request.ContentType = aborted.ContentType;
+            _Request.UserAgent = aborted.UserAgent;
+            _Response = null;
+            _ResponseStream = null;
+            _ResponseData.Clear();
             _Retry++;
         }
 
@@ -244,9 +256,17 @@ namespace TalneNix
 
         public void RegisterTimeoutHandler(IAsyncResult res, WaitOrTimerCallback cb)
         {
-            this.UnregisterTimeoutHandler();
-            _CallResult = res;
-            _TimeoutWaitHandle = ThreadPool.RegisterWaitForSingleObject(_CallResult.AsyncWaitHandle, cb, this, Timeout, true);
+            lock (this)
+            {
+                // A call that has ended needs no timeout, and its callback may have registered the next call's by now.
+                if (res.IsCompleted)
+                {
+                    return;
+                }
+                this.UnregisterTimeoutHandler();
+                _CallResult = res;
+                _TimeoutWaitHandle = ThreadPool.RegisterWaitForSingleObject(_CallResult.AsyncWaitHandle, cb, this, Timeout, true);
+            }
         }
 
         public void UnregisterTimeoutHandler()

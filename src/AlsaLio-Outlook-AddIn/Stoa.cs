@@ -104,7 +104,7 @@ namespace TalneNix
         private void _IssueRequests(IApiAction action, Selection selection)
         {
             List<IRequestState> requests = new List<IRequestState>();
-            foreach (MailItem mail in selection)
+            foreach (MailItem mail in selection.OfType<MailItem>())
             {
                 requests.Add(_Api.InitRequest(action, mail));
             }

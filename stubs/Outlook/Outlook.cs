@@ -1,5 +1,6 @@
 // Stand-in for Outlook's object model (Microsoft.Office.Interop.Outlook): Outlook is the host
 // and cannot be had here. Plain classes with only the members the add-in and its example call.
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
@@ -52,10 +53,12 @@ namespace Microsoft.Office.Interop.Outlook
     }
 
     /// <summary>
-    /// A folder's items; a mail added here belongs to that folder.
+    /// A folder's items; a mail added here belongs to that folder. Outlook runs the add-in's calls
+    /// from other threads one at a time: moves hold the lock, and a walk sees the items as they were.
     /// </summary>
-    public class Items : Collection<object>
+    public class Items : Collection<object>, IEnumerable
     {
+        internal static readonly object Lock = new object();
         private Folder _Folder;
 
         internal Items(Folder folder)
@@ -72,6 +75,14 @@ namespace Microsoft.Office.Interop.Outlook
                 mail.Parent = _Folder;
             }
         }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            lock (Lock)
+            {
+                return new List<object>(this).GetEnumerator();
+            }
+        }
     }
 
     public class MailItem
@@ -84,11 +95,14 @@ namespace Microsoft.Office.Interop.Outlook
 
         public void Move(Folder destination)
         {
-            if (Parent != null)
+            lock (Items.Lock)
             {
-                Parent.Items.Remove(this);
+                if (Parent != null)
+                {
+                    Parent.Items.Remove(this);
+                }
+                destination.Items.Add(this);
             }
-            destination.Items.Add(this);
         }
     }
 

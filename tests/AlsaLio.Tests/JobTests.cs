@@ -55,6 +55,7 @@ namespace AlsaLio.Tests
         [Fact]
         public void AllowAddPutsTheSendersOnTheAllowList()
         {
+            Selection.Add(new object()); // an item that is no mail, such as a meeting request, is passed over
             StartAddIn().AddWhitelist(Selection);
 
             WaitFor(() => Listed("whitelist", "deals@offers.example") && Listed("whitelist", "news@club.example"));

@@ -1,6 +1,10 @@
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Web;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
@@ -82,6 +86,8 @@ namespace AlsaLio.Tests
 
             Config.Instance.UseHTTPs = true;
             Assert.StartsWith("https://127.0.0.1:", factory.Create(new ApiActionFactory().Report, new HttpArguments()).Request.RequestUri.ToString());
+            new RequestManager(null, null);
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
         }
 
         [Fact]
@@ -146,6 +152,41 @@ namespace AlsaLio.Tests
             WaitFor(() => recorder.DoneReports == 1);
             Assert.Equal("Unknown path /nowhere", recorder.Done[0].FailReason);
             Assert.Empty(recorder.Fatal);
+        }
+
+        [Fact]
+        public void RetriesGoOutAgainAfterATimeoutOrALostConnection()
+        {
+            TcpListener front = new TcpListener(IPAddress.Loopback, 0);
+            front.Start();
+            Config.Instance.Port = ((IPEndPoint)front.LocalEndpoint).Port;
+            Config.Instance.HTTPTimeout = 1;
+            Recorder recorder = new Recorder();
+            StartAddIn(recorder).CheckAuth(new Api(new RequestStateFactory()));
+
+            // The first answer stops halfway, the second connection closes unanswered, the third answers.
+            new Thread(() =>
+            {
+                TcpClient stalled = front.AcceptTcpClient();
+                _Serve(stalled, "<Response code=");
+                front.AcceptTcpClient().Close();
+                using (TcpClient client = front.AcceptTcpClient())
+                {
+                    _Serve(client, "<Response code=\"200\" status=\"ok\"><success>Valid user</success></Response>");
+                }
+                stalled.Close();
+            }) { IsBackground = true }.Start();
+
+            WaitFor(() => recorder.DoneReports == 1);
+            Assert.True(Assert.Single(recorder.Done).Success);
+            front.Stop();
+        }
+
+        private static void _Serve(TcpClient client, string body)
+        {
+            client.GetStream().Read(new byte[4096], 0, 4096);
+            byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: 73\r\n\r\n" + body);
+            client.GetStream().Write(answer, 0, answer.Length);
         }
 
         [Fact]
