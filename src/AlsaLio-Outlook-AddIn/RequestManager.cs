@@ -36,7 +36,7 @@ namespace TalneNix
 
                 if (requestState.RequestData == "")
                 {
-                    result = request.BeginGetResponse(_ResponeCb, requestState);
+                    result = request.BeginGetResponse(_ResponseCb, requestState);
                 }
                 else
                 {
@@ -65,7 +65,7 @@ namespace TalneNix
                 stream.Write(byteArray, 0, byteArray.Length);
                 stream.Close();
 
-                IAsyncResult result = request.BeginGetResponse(_ResponeCb, requestState);
+                IAsyncResult result = request.BeginGetResponse(_ResponseCb, requestState);
 
                 requestState.RegisterTimeoutHandler(result, _TimeoutCallback);
             }
@@ -75,7 +75,7 @@ namespace TalneNix
             }
         }
 
-        private void _ResponeCb(IAsyncResult asyncResult)
+        private void _ResponseCb(IAsyncResult asyncResult)
         {
             IRequestState requestState = (IRequestState)asyncResult.AsyncState;
 
@@ -85,7 +85,7 @@ namespace TalneNix
 
                 requestState.Response = request.EndGetResponse(asyncResult);
 
-                IAsyncResult result = (requestState.ResponseStream.BeginRead(requestState.ReadBuffer, 0, requestState.BufferSize, _ReadCallBack, requestState));
+                IAsyncResult result = requestState.ResponseStream.BeginRead(requestState.ReadBuffer, 0, requestState.BufferSize, _ReadCallBack, requestState);
 
                 requestState.RegisterTimeoutHandler(result, _TimeoutCallback);
             }
@@ -105,7 +105,7 @@ namespace TalneNix
                 {
                     requestState.ResponseData.Append(Encoding.UTF8.GetString(requestState.ReadBuffer, 0, bytesRead));
 
-                    IAsyncResult result = (requestState.ResponseStream.BeginRead(requestState.ReadBuffer, 0, requestState.BufferSize, _ReadCallBack, requestState));
+                    IAsyncResult result = requestState.ResponseStream.BeginRead(requestState.ReadBuffer, 0, requestState.BufferSize, _ReadCallBack, requestState);
 
                     requestState.RegisterTimeoutHandler(result, _TimeoutCallback);
                 }
