@@ -34,7 +34,7 @@ namespace TalneNix
         {
             lock (_Lock)
             {
-                foreach (RequestState requestState in selection)
+                foreach (IRequestState requestState in selection)
                 {
                     _Reports.Add(new ReportState(requestState));
                 }
@@ -116,7 +116,7 @@ namespace TalneNix
 
         public static void Show(string msg)
         {
-            if (Config.Instance.ShowSuccessMessage && msg.Count() > 0)
+            if (Config.Instance.ShowSuccessMessage && msg.Length > 0)
             {
                 _Show(msg, MessageBoxIcon.Information);
             }

@@ -11,7 +11,7 @@ namespace TalneNix
         public ReportState(IRequestState request)
         {
             _Request = request;
-            _StartReported = _Request.Action.IsSingleAction ? true : false;
+            _StartReported = _Request.Action.IsSingleAction;
             _RequestDone = false;
         }
 

@@ -99,9 +99,9 @@ namespace TalneNix
 
         private string _BuildUrl(string action, HttpArguments get)
         {
-            (get as HttpArguments)["userpwd"] = Pwd;
-            (get as HttpArguments)["user"] = User;
-            (get as HttpArguments)["stoa"] = Config.Instance.AddinVersion;
+            get["userpwd"] = Pwd;
+            get["user"] = User;
+            get["stoa"] = Config.Instance.AddinVersion;
 
             if(useHttps)
             {
