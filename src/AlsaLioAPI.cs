@@ -14,7 +14,7 @@ namespace TalneNix
 
         internal IRequestState InitRequest(IApiAction action, MailItem mail)
         {
-            HttpArguments o = new HttpArguments();
+            HttpArguments get = new HttpArguments();
             HttpArguments args = new HttpArguments();
             /*
              * Build a list of arguments according to the action.
@@ -23,12 +23,12 @@ namespace TalneNix
             {
                 case ApiAction.ActionId.BlacklistAdd:
                 case ApiAction.ActionId.WhitelistAdd:
-                        o["comment"] = "Added using STOAv3";
+                        get["comment"] = "Added using STOAv3";
                         goto case ApiAction.ActionId.BlacklistRemove;
                 case ApiAction.ActionId.BlacklistRemove:
                 case ApiAction.ActionId.WhitelistRemove:
                 case ApiAction.ActionId.CheckListed:
-                        o["sender"] = mail != null ? mail.SenderEmailAddress : "";
+                        get["sender"] = mail != null ? mail.SenderEmailAddress : "";
                         
                         break;
 
@@ -36,12 +36,12 @@ namespace TalneNix
 
                 case ApiAction.ActionId.NewPassword:
 
-                    o["address"] = _Factory.User;
-                    o["method"] = "checkuser";
+                    get["address"] = _Factory.User;
+                    get["method"] = "checkuser";
                     break;
 
                 case ApiAction.ActionId.Report:
-                    o["name"] = _Factory.User;
+                    get["name"] = _Factory.User;
                     break;
             }
 
@@ -53,7 +53,7 @@ namespace TalneNix
                 args["type"] = action.Id == ApiAction.ActionId.LearnSpam ? "Spam" : "Ham";
                 args["mail_body"] = mail.Body.Replace("&", "%%ampersand%%");
             }
-            return _Factory.Create(action, o, args, mail);
+            return _Factory.Create(action, get, args, mail);
         }
     }
 }
